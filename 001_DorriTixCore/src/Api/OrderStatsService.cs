@@ -7,6 +7,8 @@
  * derived property reflects the previous filter. BillSearchResult is a plain container for a
  * search by bill number.
  */
+using DorriTix.Core.Domain;
+
 namespace DorriTix.Core.Api;
 
 /// <summary>

@@ -3,6 +3,7 @@
  * and the bills that group them, and per-bill-type totals. Only StockFlowBill has logic, deriving
  * an attribute, a cancel flag and a status-filter test from its fields.
  */
+using DorriTix.Core.Domain;
 using DorriTix.Core.Models;
 using Newtonsoft.Json.Linq;
 

@@ -1,15 +1,99 @@
 /*
- * Declares the exception the collector throws when a query reports failure, and a holder for a
- * batch-modify response's header data, page id and root JSON.
+ * The ERP web API client: logs in, runs list queries, opens bills for modify and posts raw
+ * operations, all as JSON over HTTP against the configured base URL. Also declares the exception
+ * the collector throws when a query reports failure, and a holder for a batch-modify response's
+ * header data, page id and root JSON.
  */
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using DorriTix.Core.Models;
 
 namespace DorriTix.Core.Api
 {
+    public sealed class YdjApiClient : IDisposable
+    {
+        private readonly ToolConfig _cfg;
+        private readonly HttpClient _http;
+
+        public string LoggedInUser { get; private set; } = "";
+        public string Uid { get; private set; } = "";
+
+        public YdjApiClient(ToolConfig cfg)
+        {
+            _cfg = cfg ?? throw new ArgumentNullException(nameof(cfg));
+            _cfg.Normalize();
+            _http = new HttpClient { BaseAddress = new Uri(_cfg.BaseUrl), Timeout = TimeSpan.FromSeconds(_cfg.HttpTimeoutSeconds) };
+        }
+
+        /// <summary>登录；失败抛出带服务端说明的 YdjApiException。</summary>
+        public async Task LoginAsync(CancellationToken ct = default)
+        {
+            var body = new JObject { ["userName"] = _cfg.UserName ?? "", ["password"] = _cfg.Password ?? "", ["appId"] = _cfg.AppId ?? "" };
+            var op = Operation(await PostRawAsync("auth/login", body, ct).ConfigureAwait(false));
+            if (op.Value<bool?>("isSuccess") != true)
+                throw new YdjApiException("登录失败：" + Convert.ToString(op["msg"] ?? ""));
+            var srv = op["srvData"] as JObject ?? new JObject();
+            _http.DefaultRequestHeaders.Remove("x-session");
+            _http.DefaultRequestHeaders.Add("x-session", Convert.ToString(srv["token"] ?? ""));
+            Uid = Convert.ToString(srv["uid"] ?? "");
+            LoggedInUser = Convert.ToString(srv["userName"] ?? _cfg.UserName);
+        }
+
+        /// <summary>仓库列表（ydj_storehouse）。</summary>
+        public async Task<List<WarehouseInfo>> GetWarehousesAsync(CancellationToken ct = default)
+        {
+            var req = new QueryRequest().Fields("fbillhead_id", "fnumber", "fname");
+            var res = await QueryAsync("ydj_storehouse", req, ct).ConfigureAwait(false);
+            if (!res.IsSuccess) throw new YdjApiException("仓库列表查询失败：" + res.Message);
+            return res.Rows.Select(r => new WarehouseInfo { Id = r.Str("fbillhead_id"), Number = r.Str("fnumber"), Name = r.Str("fname") }).ToList();
+        }
+
+        /// <summary>列表查询；服务端报告的失败留在 QueryResult 里由调用方判断。</summary>
+        public async Task<QueryResult> QueryAsync(string formId, QueryRequest req, CancellationToken ct = default)
+        {
+            var url = "list/" + formId + "?operationno=querydata&pageid=" + Guid.NewGuid().ToString("D");
+            return QueryResult.FromResponse(await PostRawAsync(url, JObject.FromObject(req), ct).ConfigureAwait(false));
+        }
+
+        /// <summary>打开单据（modify），返回表单 uiData。</summary>
+        public async Task<JObject> ModifyAsync(string formId, string pk, CancellationToken ct = default)
+            => (await ModifyFullAsync(formId, pk, ct).ConfigureAwait(false)).UiData;
+
+        public async Task<ModifyResult> ModifyFullAsync(string formId, string pk, CancellationToken ct = default)
+        {
+            var pageId = Guid.NewGuid().ToString("D");
+            var body = new JObject { ["selectedRows"] = new JArray { new JObject { ["PKValue"] = pk } }, ["simpleData"] = new JObject() };
+            var raw = await PostRawAsync("bill/" + formId + "?operationno=modify&pageid=" + pageId + "&formlayoutid=", body, ct).ConfigureAwait(false);
+            var op = Operation(raw);
+            var ui = (op["htmlActions"] as JArray)?.FirstOrDefault()?["actionParams"]?["fsp"]?["uiData"] as JObject;
+            if (ui == null)
+                throw new YdjApiException(formId + " " + pk + " 打开失败：" + Convert.ToString(op["msg"] ?? ""));
+            return new ModifyResult { UiData = ui, PageId = pageId, Root = JObject.Parse(raw) };
+        }
+
+        /// <summary>POST JSON 到相对地址，返回响应原文；HTTP 失败抛 YdjApiException。</summary>
+        public async Task<string> PostRawAsync(string relativeUrl, JObject body, CancellationToken ct = default)
+        {
+            using var content = new StringContent(body.ToString(Formatting.None), System.Text.Encoding.UTF8, "application/json");
+            using var resp = await _http.PostAsync(relativeUrl, content, ct).ConfigureAwait(false);
+            var text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!resp.IsSuccessStatusCode)
+                throw new YdjApiException("HTTP " + (int)resp.StatusCode + " " + relativeUrl + "：" + (text.Length > 200 ? text.Substring(0, 200) : text));
+            return text;
+        }
+
+        private static JObject Operation(string raw)
+        {
+            try { return JObject.Parse(raw)["operationResult"] as JObject ?? throw new YdjApiException("缺少 operationResult"); }
+            catch (JsonException) { throw new YdjApiException("响应不是合法 JSON"); }
+        }
+
+        public void Dispose() => _http.Dispose();
+    }
+
     public class YdjApiException : Exception
     {
         public YdjApiException(string message) : base(message) { }

@@ -66,7 +66,8 @@ namespace DorriTix.Core.Log
         }
 
         // 人话那一份：一行一条，带时间戳。
-        public void Info(string msg, bool stamp = true)
+        // Each append opens and closes the file, so every line is flushed to disk whatever forceFlush says.
+        public void Info(string msg, bool stamp = true, bool forceFlush = true)
         {
             try
             {

@@ -126,7 +126,7 @@ namespace DorriTix.Core.Push
             string portalUrl,
             string token,
             int batchSize,
-            Action<string> progress,
+            Action<string> onProgress,
             object extra = null,
             CancellationToken ct = default)
         {
@@ -176,7 +176,7 @@ namespace DorriTix.Core.Push
                 var wire = MakeWire(envelope.ToString(Formatting.None));
                 // The KB figures divide byte counts by 1024, and the compressed size is shown as
                 // at least 1 KB.
-                progress?.Invoke($"推送第 {i + 1}/{partCount} 批（{slice.Count:N0} {unit}，{wire.RawBytes / 1024.0:N0} KB{(wire.Gzip ? $"，压缩后 {Math.Max(1, wire.Bytes.Length / 1024)} KB" : "")}）…");
+                onProgress?.Invoke($"推送第 {i + 1}/{partCount} 批（{slice.Count:N0} {unit}，{wire.RawBytes / 1024.0:N0} KB{(wire.Gzip ? $"，压缩后 {Math.Max(1, wire.Bytes.Length / 1024)} KB" : "")}）…");
 
                 // 单批失败只重试本批，最后失败则整体中止
                 string err = await SendPartAsync(wire, portalUrl, token, ct).ConfigureAwait(false);

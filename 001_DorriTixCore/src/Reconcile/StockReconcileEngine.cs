@@ -259,7 +259,7 @@ public class StockReconcileEngine
             else
             {
                 // 孤儿销售：库存表里没有这个 编码×辅助属性
-                var parts = kv.Key.Split('|', 2);
+                var parts = kv.Key.Split(new[] { '|' }, 2);
                 // The key is split at its first '|' into code and auxiliary attribute; a key
                 // without '|' yields an empty attribute. Example: "A100|灰色" gives code A100 and
                 // attribute 灰色.

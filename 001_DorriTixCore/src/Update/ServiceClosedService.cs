@@ -33,6 +33,16 @@ namespace DorriTix.Core.Update
         private const string PrimaryUrl = "https://www.updates-primary.example/tool/PC/pc_service_config.json";
         private const string SecondaryUrl = "https://down.updates-mirror.example/up/PC/pc_service_config.json";
 
+        // 环境变量 LANMETEC_SERVICE_URL 可覆盖（指向本机/测试服务器），与更新清单地址的覆盖方式相同
+        private static string[] Urls
+        {
+            get
+            {
+                var env = Environment.GetEnvironmentVariable("LANMETEC_SERVICE_URL");
+                return string.IsNullOrWhiteSpace(env) ? new[] { PrimaryUrl, SecondaryUrl } : new[] { env.Trim() };
+            }
+        }
+
         private readonly HttpClient _http;
         private ServiceClosedConfig? _lastGood;
         private readonly SemaphoreSlim _gate = new(1, 1);
@@ -73,7 +83,7 @@ namespace DorriTix.Core.Update
                 _lastCheckUtc = DateTime.UtcNow;
 
                 ServiceClosedConfig? fetched = null;
-                foreach (var url in new[] { PrimaryUrl, SecondaryUrl })
+                foreach (var url in Urls)
                 {
                     try
                     {
