@@ -32,7 +32,7 @@ namespace DorriTix.Core.Api
         public async Task LoginAsync(CancellationToken ct = default)
         {
             var body = new JObject { ["userName"] = _cfg.UserName ?? "", ["password"] = _cfg.Password ?? "", ["appId"] = _cfg.AppId ?? "" };
-            var op = Operation(await PostRawAsync("auth/login", body, ct).ConfigureAwait(false));
+            var op = (JObject)Parse(await PostRawAsync("auth/login", body, ct).ConfigureAwait(false))["operationResult"];
             if (op.Value<bool?>("isSuccess") != true)
                 throw new YdjApiException("登录失败：" + Convert.ToString(op["msg"] ?? ""));
             var srv = op["srvData"] as JObject ?? new JObject();
@@ -67,11 +67,12 @@ namespace DorriTix.Core.Api
             var pageId = Guid.NewGuid().ToString("D");
             var body = new JObject { ["selectedRows"] = new JArray { new JObject { ["PKValue"] = pk } }, ["simpleData"] = new JObject() };
             var raw = await PostRawAsync("bill/" + formId + "?operationno=modify&pageid=" + pageId + "&formlayoutid=", body, ct).ConfigureAwait(false);
-            var op = Operation(raw);
+            var root = Parse(raw);
+            var op = root["operationResult"];
             var ui = (op["htmlActions"] as JArray)?.FirstOrDefault()?["actionParams"]?["fsp"]?["uiData"] as JObject;
             if (ui == null)
                 throw new YdjApiException(formId + " " + pk + " 打开失败：" + Convert.ToString(op["msg"] ?? ""));
-            return new ModifyResult { UiData = ui, PageId = pageId, Root = JObject.Parse(raw) };
+            return new ModifyResult { UiData = ui, PageId = pageId, Root = root };
         }
 
         /// <summary>POST JSON 到相对地址，返回响应原文；HTTP 失败抛 YdjApiException。</summary>
@@ -85,10 +86,13 @@ namespace DorriTix.Core.Api
             return text;
         }
 
-        private static JObject Operation(string raw)
+        /// <summary>解析响应；不是 JSON 或缺少 operationResult 时抛 YdjApiException。</summary>
+        private static JObject Parse(string raw)
         {
-            try { return JObject.Parse(raw)["operationResult"] as JObject ?? throw new YdjApiException("缺少 operationResult"); }
+            JObject root;
+            try { root = JObject.Parse(raw); }
             catch (JsonException) { throw new YdjApiException("响应不是合法 JSON"); }
+            return root["operationResult"] is JObject ? root : throw new YdjApiException("缺少 operationResult");
         }
 
         public void Dispose() => _http.Dispose();
