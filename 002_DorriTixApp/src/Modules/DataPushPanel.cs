@@ -9,6 +9,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using DorriTix.Core;
 using DorriTix.Core.Push;
 
 namespace DorriTix.App.Modules
