@@ -1,0 +1,87 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using DorriTix.Core;
+using DorriTix.Core.Api;
+using DorriTix.Core.Update;
+using ErpStub;
+using Xunit;
+
+namespace DorriTix.Tests;
+
+/// <summary>The command-line jobs through Program's own code, against the stand-in.</summary>
+public class CliJobTests : IDisposable
+{
+    readonly StubServer _stub;
+    readonly string _out = Path.Combine(Path.GetTempPath(), "dtx_" + Guid.NewGuid().ToString("N"));
+
+    public CliJobTests()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        _stub = new StubServer(AppDomain.CurrentDomain.BaseDirectory, port);
+        _stub.Start();
+        new ToolConfig { BaseUrl = _stub.BaseUrl + "erp/", PortalUrl = _stub.BaseUrl + "portal/push", PortalToken = "local-push-token" }
+            .Save(Workbench.ConfigPath);
+    }
+
+    public void Dispose() => _stub.Dispose();
+
+    static int Run(string method, params object[] args)
+    {
+        var m = typeof(DorriTix.App.HomePanel).Assembly.GetType("DorriTix.App.Program")!
+            .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!;
+        return ((Task<int>)m.Invoke(null, args)!).GetAwaiter().GetResult();
+    }
+
+    string[] Args(params string[] extra) => new[] { "--user", "demo", "--pwd", "demo123", "--out", _out }.Concat(extra).ToArray();
+
+    [Fact]
+    public void ScanWritesCandidatesFromServerData()
+    {
+        Assert.Equal(0, Run("RunCliAsync", Args(), false, false));
+        var csv = File.ReadAllText(Directory.GetFiles(_out, "预留补录候选_*.csv").Single());
+        Assert.Contains("SO2026120001", csv);
+        Assert.DoesNotContain("SO2026120003", csv);   // excluded bill type
+    }
+
+    [Fact]
+    public void DryExecutePlansWithoutWritingThenExecuteWrites()
+    {
+        Assert.Equal(0, Run("RunCliAsync", Args("--once"), true, true));
+        var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = "demo123";
+        using var api = new YdjApiClient(cfg);
+        api.LoginAsync().GetAwaiter().GetResult();
+        double Reserved() => api.QueryAsync("ydj_order", new QueryRequest().Where("fentry_id", "=", "SO-E1").Fields("freserveqty")).Result.Rows[0].Num("freserveqty");
+        Assert.Equal(0, Reserved());
+        Assert.Equal(0, Run("RunCliAsync", Args(), true, false));
+        Assert.Equal(3, Reserved());
+    }
+
+    [Fact]
+    public void ReconcilePushesRowsToPortal()
+    {
+        Assert.Equal(0, Run("RunReconcileCliAsync", (object)Args("--push")));
+        Assert.True(_stub.PortalBoards["reconcile"].Count > 0);
+    }
+
+    [Fact]
+    public void WrongPasswordAndFailedQueryAreReported()
+    {
+        Assert.Equal(1, Run("RunCliAsync", new[] { "--user", "demo", "--pwd", "bad", "--out", _out }, false, false));
+        var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = "bad";
+        using var api = new YdjApiClient(cfg);
+        Assert.Contains("用户名或密码错误", Assert.ThrowsAny<YdjApiException>(() => api.LoginAsync().GetAwaiter().GetResult()).Message);
+        cfg.Password = "demo123";
+        using var ok = new YdjApiClient(cfg);
+        ok.LoginAsync().GetAwaiter().GetResult();
+        Assert.False(ok.QueryAsync("no_such_form", new QueryRequest()).Result.IsSuccess);
+    }
+
+    [Fact]
+    public void UpdateVersionComparison()
+    {
+        Assert.True(UpdateService.CompareVersion("v1.10.0", "1.9.9") > 0);
+        Assert.Equal(0, UpdateService.CompareVersion("1.2", "1.2.0"));
+    }
+}
