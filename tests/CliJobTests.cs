@@ -78,6 +78,37 @@ public class CliJobTests : IDisposable
         Assert.False(ok.QueryAsync("no_such_form", new QueryRequest()).Result.IsSuccess);
     }
 
+    YdjApiClient Login()
+    {
+        var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = "demo123";
+        var api = new YdjApiClient(cfg);
+        api.LoginAsync().GetAwaiter().GetResult();
+        return api;
+    }
+
+    [Fact]
+    public void PurchaseCollectReachesPortal()
+    {
+        using var api = Login();
+        var snap = new PurchaseCollector(api).CollectAsync(true, "demo", null).GetAwaiter().GetResult();
+        Assert.Equal(2, snap.Orders.Count);
+        var pr = new DorriTix.Core.Push.PortalPusher().PushAsync(snap, _stub.BaseUrl + "portal/push", "local-push-token", 300, _ => { }).GetAwaiter().GetResult();
+        Assert.True(pr.Ok, pr.Message);
+        Assert.Equal(2, _stub.PortalBoards["purchase_order"].Count);
+    }
+
+    [Fact]
+    public void StockFlowQueryGroupsBillsByStatus()
+    {
+        using var api = Login();
+        var svc = new StockFlowService(api);
+        Assert.Equal("关键词为空", svc.SearchFromBillsAsync(" ").GetAwaiter().GetResult().Note);
+        var cand = svc.SearchFromBillsAsync("M1001").GetAwaiter().GetResult().Candidates.First(c => c.AttrName == "1.8m");
+        var r = svc.QueryAsync(cand, DorriTix.Core.Domain.FlowStatusFilter.AuditedOnly).GetAwaiter().GetResult();
+        Assert.Equal(3, r.StockInQty);   // the submitted other stock-in is left out
+        Assert.Equal(2, r.StockOutQty);
+    }
+
     [Fact]
     public void UpdateVersionComparison()
     {
