@@ -49,9 +49,7 @@ public class CliJobTests : IDisposable
     public void DryExecutePlansWithoutWritingThenExecuteWrites()
     {
         Assert.Equal(0, Run("RunCliAsync", Args("--once"), true, true));
-        var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = "demo123";
-        using var api = new YdjApiClient(cfg);
-        api.LoginAsync().GetAwaiter().GetResult();
+        using var api = Login();
         double Reserved() => api.QueryAsync("ydj_order", new QueryRequest().Where("fentry_id", "=", "SO-E1").Fields("freserveqty")).Result.Rows[0].Num("freserveqty");
         Assert.Equal(0, Reserved());
         Assert.Equal(0, Run("RunCliAsync", Args(), true, false));

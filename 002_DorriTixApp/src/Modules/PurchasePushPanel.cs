@@ -27,17 +27,12 @@ namespace DorriTix.App.Modules
 
         public PurchasePushPanel()
         {
-            Dock = DockStyle.Fill;
-            BackColor = Color.White;
-            Font = new Font("Microsoft YaHei UI", 9F);
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(12, 6, 12, 0) };
-            var back = new Button { Text = "← 返回", AutoSize = true };
-            back.Click += (s, e) => { if (Back != null) Back(); };
+            var bar = ModuleToolbar.Create(this, () => { if (Back != null) Back(); });
             _btnCollect = new Button { Text = "① 采集采购订单", AutoSize = true };
             _btnCollect.Click += async (s, e) => await DoCollectAsync();
             _btnPush = new Button { Text = "② 推送到门户", AutoSize = true };
             _btnPush.Click += async (s, e) => await DoPushAsync();
-            bar.Controls.AddRange(new Control[] { back, _btnCollect, _chkFull, _btnPush, _bar, _lblStatus });
+            bar.Controls.AddRange(new Control[] { _btnCollect, _chkFull, _btnPush, _bar, _lblStatus });
             Controls.Add(_txtLog);
             Controls.Add(bar);
         }

@@ -35,19 +35,14 @@ namespace DorriTix.App.Modules
 
         public ReservePanel()
         {
-            Dock = DockStyle.Fill;
-            BackColor = Color.White;
-            Font = new Font("Microsoft YaHei UI", 9F);
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(12, 6, 12, 0) };
-            var back = new Button { Text = "← 返回", AutoSize = true };
-            back.Click += (s, e) => { if (Back != null) Back(); };
+            var bar = ModuleToolbar.Create(this, () => { if (Back != null) Back(); });
             _btnScan = new Button { Text = "① 扫描缺口", AutoSize = true };
             _btnScan.Click += async (s, e) => await DoScanAsync();
             _btnExecute = new Button { Text = "② 执行补录", AutoSize = true, Enabled = false };
             _btnExecute.Click += async (s, e) => await DoExecuteAsync();
             _btnExport = new Button { Text = "导出 CSV", AutoSize = true, Enabled = false };
             _btnExport.Click += (s, e) => DoExport();
-            bar.Controls.AddRange(new Control[] { back, _btnScan, _btnExecute, _chkDry, _btnExport, _lblStatus });
+            bar.Controls.AddRange(new Control[] { _btnScan, _btnExecute, _chkDry, _btnExport, _lblStatus });
             foreach (var h in new[] { "档位", "订单编号", "客户", "商品编码", "商品", "辅助属性", "缺口", "可用量", "建议写入" })
                 _grid.Columns.Add(h, h);
             Controls.Add(_grid);

@@ -32,12 +32,7 @@ namespace DorriTix.App.Modules
 
         public StockFlowPanel()
         {
-            Dock = DockStyle.Fill;
-            BackColor = Color.White;
-            Font = new Font("Microsoft YaHei UI", 9F);
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(12, 6, 12, 0) };
-            var back = new Button { Text = "← 返回", AutoSize = true };
-            back.Click += (s, e) => { if (Back != null) Back(); };
+            var bar = ModuleToolbar.Create(this, () => { if (Back != null) Back(); });
             _btnSearch = new Button { Text = "搜索商品", AutoSize = true };
             _btnSearch.Click += async (s, e) => await DoSearchAsync();
             _cmbFilter.Items.AddRange(new object[] { FlowStatusFilter.AuditedOnly, FlowStatusFilter.AuditedAndSubmitted, FlowStatusFilter.All });
@@ -46,7 +41,7 @@ namespace DorriTix.App.Modules
             _btnQuery.Click += async (s, e) => await DoQueryAsync();
             _btnExport = new Button { Text = "导出 CSV", AutoSize = true, Enabled = false };
             _btnExport.Click += (s, e) => DoExport();
-            bar.Controls.AddRange(new Control[] { back, _txtKeyword, _btnSearch, _cmbFilter, _btnQuery, _btnExport, _lblStatus });
+            bar.Controls.AddRange(new Control[] { _txtKeyword, _btnSearch, _cmbFilter, _btnQuery, _btnExport, _lblStatus });
             foreach (var h in new[] { "类别", "单据类型", "单据编号", "日期", "状态", "数量", "源单号", "制单人" })
                 _grid.Columns.Add(h, h);
             Controls.Add(_grid);
