@@ -108,6 +108,42 @@ public class CliJobTests : IDisposable
     }
 
     [Fact]
+    public void SessionLoginKeepsCurrentUserOnWrongPassword()
+    {
+        var session = typeof(DorriTix.App.HomePanel).Assembly.GetType("DorriTix.App.WorkbenchSession")!;
+        void LoginAs(string pwd)
+        {
+            var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = pwd;
+            ((Task)session.GetMethod("LoginAsync")!.Invoke(null, new object[] { cfg, CancellationToken.None })!).GetAwaiter().GetResult();
+        }
+        bool LoggedIn() => (bool)session.GetProperty("IsLoggedIn")!.GetValue(null)!;
+        LoginAs("demo123");
+        Assert.True(LoggedIn());
+        Assert.ThrowsAny<YdjApiException>(() => LoginAs("bad"));
+        Assert.True(LoggedIn());
+        Assert.Equal("demo", session.GetProperty("UserName")!.GetValue(null));
+    }
+
+    [Fact]
+    public void ServiceClosedDecisionFollowsConfigAndKeepsLastGood()
+    {
+        static ServiceClosedConfig? Check(string url)
+        {
+            Environment.SetEnvironmentVariable("LANMETEC_SERVICE_URL", url);
+            var m = typeof(DorriTix.App.HomePanel).Assembly.GetType("DorriTix.App.Program")!
+                .GetMethod("CheckServiceClosed", BindingFlags.NonPublic | BindingFlags.Static)!;
+            return (ServiceClosedConfig?)m.Invoke(null, null);
+        }
+        try
+        {
+            Assert.False(Check(_stub.BaseUrl + "pc_service_config.json")!.IsServiceClosed);
+            Assert.True(Check(_stub.BaseUrl + "closed/pc_service_config.json")!.IsServiceClosed);
+            Assert.True(Check(_stub.BaseUrl + "missing.json")!.IsServiceClosed);   // falls back to the last good answer
+        }
+        finally { Environment.SetEnvironmentVariable("LANMETEC_SERVICE_URL", null); }
+    }
+
+    [Fact]
     public void UpdateVersionComparison()
     {
         Assert.True(UpdateService.CompareVersion("v1.10.0", "1.9.9") > 0);
