@@ -1,7 +1,8 @@
 /*
  * Stock-flow query page ("进销查询"). Search turns a keyword into product candidates from the
  * purchase bills, falling back to the product catalogue when the bills give none; query traces
- * the chosen candidate through StockFlowService with the chosen status filter and lists its bills.
+ * the chosen candidate through StockFlowService with the chosen status filter, lists its bills
+ * and records the query in the operation log.
  * Export writes the listed bills to a CSV file in the output directory.
  */
 using System;
@@ -13,6 +14,7 @@ using DorriTix.Core;
 using DorriTix.Core.Api;
 using DorriTix.Core.Domain;
 using DorriTix.Core.Io;
+using DorriTix.Core.Log;
 
 namespace DorriTix.App.Modules
 {
@@ -83,6 +85,12 @@ namespace DorriTix.App.Modules
                     _grid.Rows.Add(b.Category, b.BillType, b.BillNo, b.DateText, b.StatusText, b.Qty, b.SourceBillNo, b.Creator);
                 _lblStatus.Text = $"{_result.Bills.Count} 张单据 · 采购 {_result.PurchaseQty:0.##} · 入库 {_result.StockInQty:0.##} · 出库 {_result.StockOutQty:0.##} · 结存 {_result.NetStock:0.##}";
                 _btnExport.Enabled = true;
+                OperationLog.Append(new OperationRecord
+                {
+                    Module = "进销查询",
+                    Operator = WorkbenchSession.UserName,
+                    Summary = "查询了 " + p.Number + " 的进销存（" + _result.Bills.Count + " 张单据）"
+                });
             }
             catch (Exception ex) { _lblStatus.Text = "查询失败：" + ex.Message; }
             finally { _btnQuery.Enabled = true; }
