@@ -38,7 +38,7 @@ public class LoginForm : Form
         AcceptButton = null!;
 
         Build();
-        LoadConfig();
+        Load += (_, _) => LoadConfig();   // SwitchMode 由对象初始化器在构造之后才设置
     }
 
     private void Build()

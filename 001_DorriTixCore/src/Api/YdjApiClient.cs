@@ -1,8 +1,8 @@
 /*
- * The ERP web API client: logs in, runs list queries, opens bills for modify and posts raw
- * operations, all as JSON over HTTP against the configured base URL. Also declares the exception
- * the collector throws when a query reports failure, and a holder for a batch-modify response's
- * header data, page id and root JSON.
+ * The ERP web API client: logs in, runs list queries, reads the stock parameters, opens bills for
+ * modify and posts raw operations, all as JSON over HTTP against the configured base URL. Also
+ * declares the exception the collector throws when a query reports failure, and a holder for a
+ * batch-modify response's header data, page id and root JSON.
  */
 using System;
 using System.Net.Http;
@@ -28,13 +28,13 @@ namespace DorriTix.Core.Api
             _http = new HttpClient { BaseAddress = new Uri(_cfg.BaseUrl), Timeout = TimeSpan.FromSeconds(_cfg.HttpTimeoutSeconds) };
         }
 
-        /// <summary>登录；失败抛出带服务端说明的 YdjApiException。</summary>
+        /// <summary>登录；失败抛出 YdjApiException，消息为服务端说明（不带「登录失败」前缀，由调用方加）。</summary>
         public async Task LoginAsync(CancellationToken ct = default)
         {
             var body = new JObject { ["userName"] = _cfg.UserName ?? "", ["password"] = _cfg.Password ?? "", ["appId"] = _cfg.AppId ?? "" };
             var op = (JObject)Parse(await PostRawAsync("auth/login", body, ct).ConfigureAwait(false))["operationResult"];
             if (op.Value<bool?>("isSuccess") != true)
-                throw new YdjApiException("登录失败：" + Convert.ToString(op["msg"] ?? ""));
+                throw new YdjApiException(Convert.ToString(op["msg"] ?? ""));
             var srv = op["srvData"] as JObject ?? new JObject();
             _http.DefaultRequestHeaders.Remove("x-session");
             _http.DefaultRequestHeaders.Add("x-session", Convert.ToString(srv["token"] ?? ""));
@@ -49,6 +49,14 @@ namespace DorriTix.Core.Api
             var res = await QueryAsync("ydj_storehouse", req, ct).ConfigureAwait(false);
             if (!res.IsSuccess) throw new YdjApiException("仓库列表查询失败：" + res.Message);
             return res.Rows.Select(r => new WarehouseInfo { Id = r.Str("fbillhead_id"), Number = r.Str("fnumber"), Name = r.Str("fname") }).ToList();
+        }
+
+        /// <summary>库存参数（sys_stockparam）的预留天数；读不到时返回 null，由 ToolConfig.ApplyStockParam 保留本地兜底。</summary>
+        public async Task<StockParamInfo?> GetStockParamAsync(CancellationToken ct = default)
+        {
+            var res = await QueryAsync("sys_stockparam", new QueryRequest().Fields("freserveday"), ct).ConfigureAwait(false);
+            if (!res.IsSuccess || res.Count == 0) return null;
+            return new StockParamInfo { ReserveDay = (int)res.Rows[0].Num("freserveday"), Raw = JObject.FromObject(res.Rows[0]) };
         }
 
         /// <summary>列表查询；服务端报告的失败留在 QueryResult 里由调用方判断。</summary>

@@ -1,6 +1,7 @@
 /*
  * Shared start of the plain module pages (purchase push, reserve entry, stock-flow query): the
- * page look and a top toolbar whose first button goes back.
+ * page look, a top toolbar whose first button goes back, and a full-width status line that the
+ * page docks right under the toolbar.
  */
 using System;
 using System.Drawing;
@@ -22,5 +23,9 @@ namespace DorriTix.App.Modules
             bar.Controls.Add(back);
             return bar;
         }
+
+        /// <summary>A status line as wide as the page, so long text such as an export path stays readable.</summary>
+        public static Label StatusLine(string text) =>
+            new Label { Dock = DockStyle.Top, Height = 24, Padding = new Padding(14, 4, 12, 0), Text = text };
     }
 }

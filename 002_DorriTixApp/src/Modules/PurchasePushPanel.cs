@@ -22,7 +22,7 @@ namespace DorriTix.App.Modules
         private readonly Button _btnCollect, _btnPush;
         private readonly CheckBox _chkFull = new CheckBox { Text = "全量重采", AutoSize = true, Margin = new Padding(12, 8, 0, 0) };
         private readonly ProgressBar _bar = new ProgressBar { Width = 160, Margin = new Padding(12, 8, 0, 0) };
-        private readonly Label _lblStatus = new Label { AutoSize = true, Margin = new Padding(12, 9, 0, 0), Text = "尚未采集" };
+        private readonly Label _lblStatus = ModuleToolbar.StatusLine("尚未采集");
         private readonly TextBox _txtLog = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
 
         public PurchasePushPanel()
@@ -32,8 +32,9 @@ namespace DorriTix.App.Modules
             _btnCollect.Click += async (s, e) => await DoCollectAsync();
             _btnPush = new Button { Text = "② 推送到门户", AutoSize = true };
             _btnPush.Click += async (s, e) => await DoPushAsync();
-            bar.Controls.AddRange(new Control[] { _btnCollect, _chkFull, _btnPush, _bar, _lblStatus });
+            bar.Controls.AddRange(new Control[] { _btnCollect, _chkFull, _btnPush, _bar });
             Controls.Add(_txtLog);
+            Controls.Add(_lblStatus);
             Controls.Add(bar);
         }
 
@@ -65,6 +66,8 @@ namespace DorriTix.App.Modules
                 }, Log);
                 var full = r.IsIncremental ? PushStore.LoadFull(Workbench.AppDir) : new PurchaseSnapshot();
                 var stats = PushStore.MergeInto(full, r.Snapshot, true);
+                full.GeneratedAt = r.Snapshot.GeneratedAt;   // 本次采集的时间与操作人（Save 保留已有 GeneratedAt）
+                full.Operator = r.Snapshot.Operator;
                 var wm = Watermark.Compute(r.ServerNow, r.MaxModifyDate, cfg.PushOverlapSeconds);
                 var saved = PushStore.Save(full, r.Snapshot, stats, wm, r.IsIncremental ? "incremental" : "full", Workbench.AppDir);
                 Log($"合并：新增 {stats.Added} / 更新 {stats.Updated} / 移除 {stats.Removed}；共 {full.Orders.Count} 张订单 → {saved.SnapshotPath}");

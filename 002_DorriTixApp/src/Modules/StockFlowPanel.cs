@@ -1,8 +1,8 @@
 /*
  * Stock-flow query page ("进销查询"). Search turns a keyword into product candidates from the
- * purchase bills, falling back to the product catalogue when the bills give none; query traces
- * the chosen candidate through StockFlowService with the chosen status filter, lists its bills
- * and records the query in the operation log.
+ * purchase bills and the product catalogue; query traces the chosen candidate through
+ * StockFlowService with the chosen status filter, lists its bills and records the query in the
+ * operation log. Changing the filter afterwards re-scopes the result without a new query.
  * Export writes the listed bills to a CSV file in the output directory.
  */
 using System;
@@ -27,7 +27,7 @@ namespace DorriTix.App.Modules
         private readonly TextBox _txtKeyword = new TextBox { Width = 200, Margin = new Padding(12, 8, 0, 0) };
         private readonly ComboBox _cmbFilter = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120, Margin = new Padding(12, 8, 0, 0) };
         private readonly Button _btnSearch, _btnQuery, _btnExport;
-        private readonly Label _lblStatus = new Label { AutoSize = true, Margin = new Padding(12, 9, 0, 0), Text = "输入编码 / 型号 / 名称后搜索" };
+        private readonly Label _lblStatus = ModuleToolbar.StatusLine("输入编码 / 型号 / 名称后搜索");
         private readonly ListBox _lstCandidates = new ListBox { Dock = DockStyle.Left, Width = 300 };
         private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, BackgroundColor = Color.White };
         private StockFlowResult _result;
@@ -37,17 +37,20 @@ namespace DorriTix.App.Modules
             var bar = ModuleToolbar.Create(this, () => { if (Back != null) Back(); });
             _btnSearch = new Button { Text = "搜索商品", AutoSize = true };
             _btnSearch.Click += async (s, e) => await DoSearchAsync();
-            _cmbFilter.Items.AddRange(new object[] { FlowStatusFilter.AuditedOnly, FlowStatusFilter.AuditedAndSubmitted, FlowStatusFilter.All });
+            // 下拉项顺序与 FlowStatusFilter 一致，SelectedIndex 即筛选值
+            _cmbFilter.Items.AddRange(new object[] { StockFlowResult.FilterName(FlowStatusFilter.AuditedOnly), StockFlowResult.FilterName(FlowStatusFilter.AuditedAndSubmitted), StockFlowResult.FilterName(FlowStatusFilter.All) });
             _cmbFilter.SelectedIndex = 0;
+            _cmbFilter.SelectedIndexChanged += (s, e) => { if (_result != null) { _result.Rescope((FlowStatusFilter)_cmbFilter.SelectedIndex); ShowResult(); } };
             _btnQuery = new Button { Text = "查询流水", AutoSize = true };
             _btnQuery.Click += async (s, e) => await DoQueryAsync();
             _btnExport = new Button { Text = "导出 CSV", AutoSize = true, Enabled = false };
             _btnExport.Click += (s, e) => DoExport();
-            bar.Controls.AddRange(new Control[] { _txtKeyword, _btnSearch, _cmbFilter, _btnQuery, _btnExport, _lblStatus });
+            bar.Controls.AddRange(new Control[] { _txtKeyword, _btnSearch, _cmbFilter, _btnQuery, _btnExport });
             foreach (var h in new[] { "类别", "单据类型", "单据编号", "日期", "状态", "数量", "源单号", "制单人" })
                 _grid.Columns.Add(h, h);
             Controls.Add(_grid);
             Controls.Add(_lstCandidates);
+            Controls.Add(_lblStatus);
             Controls.Add(bar);
         }
 
@@ -60,8 +63,6 @@ namespace DorriTix.App.Modules
                 var svc = new StockFlowService(await WorkbenchSession.GetApiAsync());
                 var res = await svc.SearchFromBillsAsync(_txtKeyword.Text);
                 var list = res.Candidates.ToList();
-                if (list.Count == 0 && !string.IsNullOrWhiteSpace(_txtKeyword.Text))
-                    list = (await svc.SearchProductsAsync(_txtKeyword.Text)).Select(h => new ProductCandidate { Number = h.Number, Name = h.Name }).ToList();
                 _lstCandidates.Items.Clear();
                 _lstCandidates.Items.AddRange(list.Cast<object>().ToArray());
                 if (list.Count > 0) _lstCandidates.SelectedIndex = 0;
@@ -79,11 +80,8 @@ namespace DorriTix.App.Modules
             try
             {
                 var svc = new StockFlowService(await WorkbenchSession.GetApiAsync());
-                _result = await svc.QueryAsync(p, (FlowStatusFilter)_cmbFilter.SelectedItem);
-                _grid.Rows.Clear();
-                foreach (var b in _result.Bills)
-                    _grid.Rows.Add(b.Category, b.BillType, b.BillNo, b.DateText, b.StatusText, b.Qty, b.SourceBillNo, b.Creator);
-                _lblStatus.Text = $"{_result.Bills.Count} 张单据 · 采购 {_result.PurchaseQty:0.##} · 入库 {_result.StockInQty:0.##} · 出库 {_result.StockOutQty:0.##} · 结存 {_result.NetStock:0.##}";
+                _result = await svc.QueryAsync(p, (FlowStatusFilter)_cmbFilter.SelectedIndex);
+                ShowResult();
                 _btnExport.Enabled = true;
                 OperationLog.Append(new OperationRecord
                 {
@@ -94,6 +92,14 @@ namespace DorriTix.App.Modules
             }
             catch (Exception ex) { _lblStatus.Text = "查询失败：" + ex.Message; }
             finally { _btnQuery.Enabled = true; }
+        }
+
+        private void ShowResult()
+        {
+            _grid.Rows.Clear();
+            foreach (var b in _result.Bills)
+                _grid.Rows.Add(b.Category, b.BillType, b.BillNo, b.DateText, b.StatusText, b.Qty, b.SourceBillNo, b.Creator);
+            _lblStatus.Text = $"{_result.Bills.Count} 张单据 · 采购 {_result.PurchaseQty:0.##} · 入库 {_result.StockInQty:0.##} · 出库 {_result.StockOutQty:0.##} · 结存 {_result.NetStock:0.##}";
         }
 
         private void DoExport()
