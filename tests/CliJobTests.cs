@@ -1,8 +1,12 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using DorriTix.Core;
 using DorriTix.Core.Api;
+using DorriTix.Core.Models;
+using DorriTix.Core.Push;
 using DorriTix.Core.Update;
 using ErpStub;
 using Xunit;
@@ -21,9 +25,12 @@ public class CliJobTests : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         _stub = new StubServer(AppDomain.CurrentDomain.BaseDirectory, port);
         _stub.Start();
-        new ToolConfig { BaseUrl = _stub.BaseUrl + "erp/", PortalUrl = _stub.BaseUrl + "portal/push", PortalToken = "local-push-token" }
-            .Save(Workbench.ConfigPath);
+        SaveConfig("local-push-token");
     }
+
+    void SaveConfig(string portalToken) =>
+        new ToolConfig { BaseUrl = _stub.BaseUrl + "erp/", PortalUrl = _stub.BaseUrl + "portal/push", PortalToken = portalToken }
+            .Save(Workbench.ConfigPath);
 
     public void Dispose() => _stub.Dispose();
 
@@ -36,13 +43,23 @@ public class CliJobTests : IDisposable
 
     string[] Args(params string[] extra) => new[] { "--user", "demo", "--pwd", "demo123", "--out", _out }.Concat(extra).ToArray();
 
+    /// <summary>The cell under <paramref name="column"/> in the row of a bill and product, from a CSV the scan wrote.</summary>
+    string Cell(string pattern, string billNo, string code, string column)
+    {
+        var lines = File.ReadAllLines(Directory.GetFiles(_out, pattern).Single());
+        var row = lines.Single(l => l.Contains("," + billNo + ",") && l.Contains("," + code + ",")).Split(',');
+        return row[Array.IndexOf(lines[0].Split(','), column)];
+    }
+
     [Fact]
-    public void ScanWritesCandidatesFromServerData()
+    public void ScanAllocatesStockAndTakesReserveDaysFromServer()
     {
         Assert.Equal(0, Run("RunCliAsync", Args(), false, false));
-        var csv = File.ReadAllText(Directory.GetFiles(_out, "预留补录候选_*.csv").Single());
-        Assert.Contains("SO2026120001", csv);
-        Assert.DoesNotContain("SO2026120003", csv);   // excluded bill type
+        Assert.Equal("3", Cell("预留补录候选_*.csv", "SO2026120001", "M1001", "建议写入"));   // gap 3 of usable 4
+        Assert.DoesNotContain("SO2026120003", File.ReadAllText(Directory.GetFiles(_out, "全部候选_*.csv").Single()));   // excluded bill type
+        // delivered 2026-06-01: past the server's 180 days, though within the local 360
+        Assert.Equal("否", Cell("全部候选_*.csv", "SO2026050005", "M1002", "可预留"));
+        Assert.Equal("2026-11-28", Cell("全部候选_*.csv", "SO2026050005", "M1002", "可预留至"));
     }
 
     [Fact]
@@ -60,20 +77,26 @@ public class CliJobTests : IDisposable
     public void ReconcilePushesRowsToPortal()
     {
         Assert.Equal(0, Run("RunReconcileCliAsync", (object)Args("--push")));
-        Assert.True(_stub.PortalBoards["reconcile"].Count > 0);
+        // M1001 1.8m: stock 4 + 2 in the two warehouses, 5 sold
+        var row = _stub.PortalBoards["reconcile"].Single(r => (string)r["code"] == "M1001" && (string)r["auxAttr"] == "1.8m");
+        Assert.Equal(1, (double)row["rest"]);
+        // restock sheet: M1002 1.8m has no stock and 1 sold, so 1 to restock in column I
+        var xlsx = Directory.GetFiles(_out, "5.*.xlsx", SearchOption.AllDirectories).Single();
+        using var zip = ZipFile.OpenRead(xlsx);
+        var sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd();
+        var cells = Regex.Matches(sheet, "<row r=\"2\">.*?</row>").Cast<Match>().Single().Value;
+        Assert.Contains("1.8m", cells);
+        Assert.Matches("<c r=\"I2\"[^>]*><v>1</v>", cells);
     }
 
     [Fact]
-    public void WrongPasswordAndFailedQueryAreReported()
+    public void CommandLineErrorExits()
     {
+        Assert.Equal(2, Run("RunCliAsync", new[] { "--out", _out }, false, false));   // no credentials
         Assert.Equal(1, Run("RunCliAsync", new[] { "--user", "demo", "--pwd", "bad", "--out", _out }, false, false));
-        var cfg = ToolConfig.Load(Workbench.ConfigPath); cfg.UserName = "demo"; cfg.Password = "bad";
-        using var api = new YdjApiClient(cfg);
-        Assert.Contains("用户名或密码错误", Assert.ThrowsAny<YdjApiException>(() => api.LoginAsync().GetAwaiter().GetResult()).Message);
-        cfg.Password = "demo123";
-        using var ok = new YdjApiClient(cfg);
-        ok.LoginAsync().GetAwaiter().GetResult();
-        Assert.False(ok.QueryAsync("no_such_form", new QueryRequest()).Result.IsSuccess);
+        Assert.Equal(2, Run("RunCliAsync", Args("--warehouse", "不存在的仓"), false, false));
+        SaveConfig("wrong-token");
+        Assert.Equal(3, Run("RunReconcileCliAsync", (object)Args("--push")));
     }
 
     YdjApiClient Login()
@@ -88,9 +111,12 @@ public class CliJobTests : IDisposable
     public void PurchaseCollectReachesPortal()
     {
         using var api = Login();
-        var snap = new PurchaseCollector(api).CollectAsync(true, "demo", null).GetAwaiter().GetResult();
-        Assert.Equal(2, snap.Orders.Count);
-        var pr = new DorriTix.Core.Push.PortalPusher().PushAsync(snap, _stub.BaseUrl + "portal/push", "local-push-token", 300, _ => { }).GetAwaiter().GetResult();
+        var r = new PurchaseCollector(api).CollectAsync(new PurchaseCollectOptions { ExcludeCancelled = true, Operator = "demo" }, null).GetAwaiter().GetResult();
+        var full = new PurchaseSnapshot();
+        var stats = PushStore.MergeInto(full, r.Snapshot, true);
+        Assert.Equal(2, stats.Added);
+        PushStore.Save(full, r.Snapshot, stats, Watermark.Compute(r.ServerNow, r.MaxModifyDate, 300), "full", _out);
+        var pr = new PortalPusher().PushAsync(PushStore.LoadFull(_out), _stub.BaseUrl + "portal/push", "local-push-token", 300, _ => { }).GetAwaiter().GetResult();
         Assert.True(pr.Ok, pr.Message);
         Assert.Equal(2, _stub.PortalBoards["purchase_order"].Count);
     }
@@ -134,13 +160,19 @@ public class CliJobTests : IDisposable
                 .GetMethod("CheckServiceClosed", BindingFlags.NonPublic | BindingFlags.Static)!;
             return (ServiceClosedConfig?)m.Invoke(null, null);
         }
+        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorriTix", "service_closed_cache.json");
+        var saved = File.Exists(cache) ? File.ReadAllBytes(cache) : null;
         try
         {
             Assert.False(Check(_stub.BaseUrl + "pc_service_config.json")!.IsServiceClosed);
             Assert.True(Check(_stub.BaseUrl + "closed/pc_service_config.json")!.IsServiceClosed);
             Assert.True(Check(_stub.BaseUrl + "missing.json")!.IsServiceClosed);   // falls back to the last good answer
         }
-        finally { Environment.SetEnvironmentVariable("LANMETEC_SERVICE_URL", null); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LANMETEC_SERVICE_URL", null);
+            if (saved != null) File.WriteAllBytes(cache, saved); else File.Delete(cache);   // the program's next start reads this cache
+        }
     }
 
     [Fact]
