@@ -148,6 +148,12 @@ public class CliJobTests : IDisposable
         Assert.ThrowsAny<YdjApiException>(() => LoginAs("bad"));
         Assert.True(LoggedIn());
         Assert.Equal("demo", session.GetProperty("UserName")!.GetValue(null));
+        // signed out, two callers at once log in from the saved config and share one client
+        session.GetMethod("SignOut")!.Invoke(null, null);
+        new ToolConfig { BaseUrl = _stub.BaseUrl + "erp/", UserName = "demo", Password = "demo123" }.Save(Workbench.ConfigPath);
+        Task<YdjApiClient> Get() => (Task<YdjApiClient>)session.GetMethod("GetApiAsync")!.Invoke(null, new object[] { CancellationToken.None })!;
+        var both = Task.WhenAll(Get(), Get()).GetAwaiter().GetResult();
+        Assert.Same(both[0], both[1]);
     }
 
     [Fact]
@@ -176,9 +182,20 @@ public class CliJobTests : IDisposable
     }
 
     [Fact]
-    public void UpdateVersionComparison()
+    public void UpdateVersionComparisonAndPackageFolder()
     {
         Assert.True(UpdateService.CompareVersion("v1.10.0", "1.9.9") > 0);
         Assert.Equal(0, UpdateService.CompareVersion("1.2", "1.2.0"));
+        // a package holding one top-level folder installs from inside that folder
+        var pkg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "update", "nested");
+        Directory.CreateDirectory(Path.Combine(pkg, "DorriTix_v9.9.0"));
+        File.WriteAllText(Path.Combine(pkg, "DorriTix_v9.9.0", "DorriTix.App.exe"), "");
+        try
+        {
+            var info = new UpdateInfo { Version = "9.9.0", Url = _stub.BaseUrl + "update/nested.zip" };
+            var bat = new UpdateService(_out, "1.0.0").DownloadAndPrepareAsync(info, null).GetAwaiter().GetResult();
+            Assert.Contains("SRC=%~dp0" + Path.Combine("files", "DorriTix_v9.9.0") + "\"", File.ReadAllText(bat));
+        }
+        finally { Directory.Delete(pkg, true); }
     }
 }

@@ -24,6 +24,8 @@ namespace DorriTix.App
         /// </summary>
         private static YdjApiClient _api;
         private static readonly object Gate = new object();
+        /// <summary>Lets one GetApiAsync caller at a time log in from the config file.</summary>
+        private static readonly SemaphoreSlim LoginGate = new SemaphoreSlim(1, 1);
 
         /// <summary>当前登录配置；未登录时为 null。</summary>
         public static ToolConfig Config { get; private set; }
@@ -47,7 +49,7 @@ namespace DorriTix.App
         public static event Action Changed;
 
         /// <summary>登录并切换为当前会话（会替换上一个 ApiClient）。</summary>
-        public static async Task LoginAsync(ToolConfig cfg, CancellationToken ct = default(CancellationToken))
+        public static async Task<YdjApiClient> LoginAsync(ToolConfig cfg, CancellationToken ct = default(CancellationToken))
         {
             if (cfg == null) throw new YdjApiException("配置为空");
             // Normalizing first means the new client is built from the normalized values.
@@ -80,6 +82,7 @@ namespace DorriTix.App
             }
             old?.Dispose();
             Changed?.Invoke();
+            return api;
         }
 
         /// <summary>
@@ -91,15 +94,23 @@ namespace DorriTix.App
             if (api != null && IsLoggedIn)
                 return api;
 
-            // Fallback path: reload saved credentials and throw if the user name or password is
+            // Fallback path: one caller at a time; a caller that waited takes the session the
+            // first one made. Reload saved credentials and throw if the user name or password is
             // blank.
-            var cfg = ToolConfig.Load(Workbench.ConfigPath);
-            if (string.IsNullOrWhiteSpace(cfg.UserName) || string.IsNullOrWhiteSpace(cfg.Password))
-                throw new YdjApiException("尚未登录，请先登录账号。");
+            await LoginGate.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                api = _api;
+                if (api != null && IsLoggedIn)
+                    return api;
+                var cfg = ToolConfig.Load(Workbench.ConfigPath);
+                if (string.IsNullOrWhiteSpace(cfg.UserName) || string.IsNullOrWhiteSpace(cfg.Password))
+                    throw new YdjApiException("尚未登录，请先登录账号。");
 
-            await LoginAsync(cfg, ct).ConfigureAwait(false);
-            // Returns whatever client is current after the login completes.
-            return _api;
+                // Returns the client this login created.
+                return await LoginAsync(cfg, ct).ConfigureAwait(false);
+            }
+            finally { LoginGate.Release(); }
         }
 
         /// <summary>退出当前账号并释放当前 ApiClient。</summary>
@@ -110,8 +121,10 @@ namespace DorriTix.App
             {
                 old = _api;
                 _api = null;
+                Config = null;
                 UserName = "";
                 Uid = "";
+                LoginAt = default(DateTime);
             }
             old?.Dispose();
             Changed?.Invoke();

@@ -154,7 +154,7 @@ namespace DorriTix.Core.Api
 
             if (progress != null) progress("商品档案 ydj_product 拉取中（约 5.7 万行）…");
             // A product-master failure is caught here so the prices already stored in ByCode still
-            // reach the caller.
+            // reach the caller. A cancellation is not caught.
             try
             {
                 await FetchPagedAsync("ydj_product", ProductFields, "", (page, total, note) =>
@@ -178,7 +178,7 @@ namespace DorriTix.Core.Api
                     if (progress != null) progress(note);
                 }, ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 if (progress != null) progress("商品档案拉取失败（不影响按料号补价）：" + ex.Message);
             }
@@ -225,10 +225,9 @@ namespace DorriTix.Core.Api
                 // requested with the width the server actually serves.
                 if (page == 1)
                 {
-                    // When the server reports no positive total, the first page's count becomes
-                    // serverRows, so if page 1 has any rows the check below ends the loop after
-                    // that page.
-                    serverRows = res.Total > 0 ? res.Total : res.Count;
+                    // When the server reports no positive total, serverRows stays -1 (unknown),
+                    // so only an empty page or MaxPages ends the loop.
+                    serverRows = res.Total > 0 ? res.Total : -1;
                     // 首页实际条数比请求的少、且还没到头（或总数未知）时，用首页实际条数作为后续页宽。
                     if (res.Count > 0 && res.Count < pageSize && (serverRows < 0 || res.Count < serverRows))
                         pageSize = res.Count;
@@ -239,8 +238,8 @@ namespace DorriTix.Core.Api
                 onPage(res.Rows, serverRows,
                     string.Format(CultureInfo.InvariantCulture, "{0} 第 {1} 页：本页 {2} 行 / 累计 {3} 行（服务端共 {4} 行）",
                         formId, page, res.Count, totalGot, serverRows >= 0 ? serverRows.ToString("N0", CultureInfo.InvariantCulture) : "?"));
-                // Stops once the running count reaches a known positive total. With a zero total,
-                // only an empty page or MaxPages stops the loop.
+                // Stops once the running count reaches a known positive total. With an unknown
+                // total, only an empty page or MaxPages stops the loop.
                 if (serverRows > 0 && totalGot >= serverRows) break;
                 page++;
             }
@@ -284,13 +283,13 @@ namespace DorriTix.Core.Api
 
             // ③ 价目表+商品档案：单独 try，失败只提示，不中断取数。
             if (progress != null) progress("③ 拉取采购价目与商品档案（补进价用）…");
-            // A price failure is caught so stock and sales still return. The loop below then
-            // writes into whatever Prices object the result already holds.
+            // A price failure (not a cancellation) is caught so stock and sales still return. The
+            // loop below then writes into whatever Prices object the result already holds.
             try
             {
                 result.Prices = await FetchPriceBookAsync(progress, ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 if (progress != null) progress("⚠ 价目表拉取失败，进价将只用库存表自带值：" + ex.Message);
             }

@@ -366,13 +366,13 @@ namespace DorriTix.Core.Push
 
         private static void WriteAtomic(string path, string content)
         {
-            // The content is written to a .tmp sibling first and then moved over the target, so a
-            // failed write leaves the existing target untouched. Output is UTF-8 without a
-            // byte-order mark.
+            // The content is written to a .tmp sibling first and then replaces the target in one
+            // step, so a failed write leaves the existing target untouched and the target is never
+            // absent. Output is UTF-8 without a byte-order mark.
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, content, new UTF8Encoding(false));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
         }
 
         private static void WriteOrderCsv(string path, PurchaseSnapshot snap)

@@ -169,11 +169,11 @@ namespace DorriTix.Core.Push
         private static void WriteAtomic(string path, string content)
         {
             // Writes the content to a sibling .tmp file as UTF-8 without a byte-order mark, then
-            // deletes the old file and moves the temp file onto its name.
+            // replaces the old file with it in one step, so the file is never absent.
             var tmp = path + ".tmp";
             File.WriteAllText(tmp, content, new UTF8Encoding(false));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -201,7 +202,8 @@ namespace DorriTix.Core.Update
 
             // 安装 bat
             var batPath = Path.Combine(updateDir, "apply_update.bat");
-            File.WriteAllText(batPath, BuildBat(), Encoding.ASCII);
+            var exe = Path.GetFileName(Assembly.GetEntryAssembly()?.Location ?? "");
+            File.WriteAllText(batPath, BuildBat(stage.Substring(updateDir.Length + 1), exe), Encoding.ASCII);
 
             return batPath;
         }
@@ -220,27 +222,27 @@ namespace DorriTix.Core.Update
             Process.Start(psi);
         }
 
-        // bat：等旧进程退出 -> robocopy(保留 config.json) -> 启动新 exe -> 自删
-        private static string BuildBat()
+        // bat：等旧进程退出 -> robocopy(保留 config.json) -> 启动主程序 exe -> 自删
+        // src：payload 相对 _update 的路径（files 或 files\顶层文件夹）；exe：主程序文件名。
+        private static string BuildBat(string src, string exe)
         {
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");
             sb.AppendLine("setlocal");
             sb.AppendLine("rem wait for the main process to release file locks");
             sb.AppendLine("timeout /t 3 /nobreak >nul");
-            sb.AppendLine("set \"SRC=%~dp0files\"");
+            sb.AppendLine("set \"SRC=%~dp0" + src + "\"");
             sb.AppendLine("pushd \"%~dp0..\"");
             sb.AppendLine("set \"DST=%CD%\"");
             sb.AppendLine("popd");
             sb.AppendLine("rem /XF config.json -- never touch user data");
             sb.AppendLine("robocopy \"%SRC%\" \"%DST%\" /E /IS /IT /XF config.json /NFL /NDL /NJH /NJS /NC /NS >nul");
             sb.AppendLine("if errorlevel 8 goto failed");
-            sb.AppendLine("for %%F in (\"%DST%\\*.exe\") do start \"\" \"%%F\"");
+            sb.AppendLine("start \"\" \"%DST%\\" + exe + "\"");
             sb.AppendLine("goto cleanup");
             sb.AppendLine(":failed");
-            sb.AppendLine("echo Update failed: cannot overwrite program files.");
-            sb.AppendLine("echo Please close the app and unzip _update\\files into the app folder manually.");
-            sb.AppendLine("pause");
+            sb.AppendLine("rem this script runs hidden: show the message in a window of its own and wait for it");
+            sb.AppendLine("start \"Update failed\" /wait cmd /c \"echo Update failed: cannot overwrite program files.&echo Please close the app and unzip _update\\files into the app folder manually.&pause\"");
             sb.AppendLine(":cleanup");
             sb.AppendLine("timeout /t 2 /nobreak >nul");
             sb.AppendLine("rd /s /q \"%~dp0files\" 2>nul");

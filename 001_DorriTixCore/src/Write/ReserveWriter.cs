@@ -202,7 +202,7 @@ namespace DorriTix.Core.Write
                                     // The message text comes from OpenEditSessionAsync's
                                     // "打开编辑会话被拒" exception, which is caught in the renewal. Once
                                     // set, the flag makes every later overdue candidate in this
-                                    // writer take the early SKIP branch above.
+                                    // run take the early SKIP branch above.
                                     _editSessionBlocked = true;
                                     _log?.Info("ERP 网页端占用了「销售合同」编辑会话 —— 其余老单已跳过、未做任何改动，关掉网页端（或订单编辑页）后重跑续期即可", forceFlush: true);
                                 }
@@ -539,8 +539,10 @@ namespace DorriTix.Core.Write
                 Continuous = continuous,
                 SessionDir = _log.SessionDir,
             };
-            // Numbering restarts at 1 for every run.
+            // Numbering, the edit-session block and the renewed orders restart with every run.
             _seq = 0;
+            _editSessionBlocked = false;
+            lock (_renewLock) { _renewedOrders.Clear(); }
             // 仓库引用未解析时提交会写成脏数据，直接拦截。
             if (string.IsNullOrWhiteSpace(_cfg.WarehouseId) || string.IsNullOrWhiteSpace(_cfg.Warehouse))
                 throw new YdjApiException("仓库引用未解析（warehouseId/仓库名为空）：提交会写成脏数据。请确认仓库下拉已选择，且名称存在于服务端 ydj_storehouse 列表。");
@@ -550,9 +552,10 @@ namespace DorriTix.Core.Write
 
             Raise($"{(dryRun ? "试运行（不写库）" : "真实写入")} · {b.CandidateTotal} 条候选 · 每批 {size} · {(continuous ? "自动连跑" : "只跑 1 批")}");
 
-            // Assigning here replaces any earlier RecordCallback, so the records gathered for the
-            // summary are exactly this run's.
-            RecordCallback = r => b.Records.Add(r);
+            // The records gathered for the summary are exactly this run's; a display subscription
+            // set before the run still gets each record and is put back when the run ends.
+            var display = RecordCallback;
+            RecordCallback = r => { b.Records.Add(r); display?.Invoke(r); };
 
             // —— 执行前刷新候选的实时数量 ——
             if (list.Count > 0) await RefreshEntryGapsAsync(list, ct).ConfigureAwait(false);
@@ -634,6 +637,7 @@ namespace DorriTix.Core.Write
             {
                 b.UserStopped = true;
             }
+            finally { RecordCallback = display; }
 
             b.ProcessedTotal = quota;
             b.TraversedTotal = processed;
@@ -878,11 +882,12 @@ namespace DorriTix.Core.Write
 
         private async Task<RenewResult> RenewOrderDeliveryDateAsync(string billHeadPk, CancellationToken ct)
         {
+            ModifyResult res = null;
             try
             {
                 // The edit session is opened with the bill lock. If the order is already open
                 // elsewhere, that throws and is caught below as a failed renewal.
-                var res = await OpenEditSessionAsync("ydj_order", billHeadPk, ct).ConfigureAwait(false);
+                res = await OpenEditSessionAsync("ydj_order", billHeadPk, ct).ConfigureAwait(false);
                 var ui = res.UiData;
                 // A null uiData would leave nothing to save, so the renewal stops before posting.
                 if (ui == null || ui.Type == JTokenType.Null)
@@ -931,14 +936,19 @@ namespace DorriTix.Core.Write
                     var msg = StatusMessage(js);
                     return new RenewResult { Ok = false, Message = string.IsNullOrEmpty(errs) ? msg : errs };
                 }
-                // The close call releases the session and runs only after a successful save. Its
-                // failure is ignored, because the date is already saved.
-                try { await _api.PostRawAsync("bill/ydj_order?operationno=close&pageid=" + res.PageId + "&formlayoutid=", new JObject(), ct).ConfigureAwait(false); }
-                catch { }
-
                 return new RenewResult { Ok = true, Message = "ok" };
             }
             catch (Exception e) { return new RenewResult { Ok = false, Message = e.Message }; }
+            finally
+            {
+                // The close call releases the bill-locked session once it is open, whether the save
+                // succeeded or not. Its failure is ignored.
+                if (res != null)
+                {
+                    try { await _api.PostRawAsync("bill/ydj_order?operationno=close&pageid=" + res.PageId + "&formlayoutid=", new JObject(), CancellationToken.None).ConfigureAwait(false); }
+                    catch { }
+                }
+            }
         }
 
         private async Task<ModifyResult> OpenEditSessionAsync(string formId, string billHeadPk, CancellationToken ct)
@@ -1315,9 +1325,9 @@ namespace DorriTix.Core.Write
         private void Block(string text) { _log.Info(text, forceFlush: false); Progress?.Invoke(text); }
         /// <summary>
         /// Under 60 seconds the rounded seconds are shown, so 59.6 gives "60 秒". Otherwise minutes
-        /// and seconds: 125.4 gives "2 分 5 秒", and 120 gives "2 分".
+        /// and seconds of the rounded total: 125.4 gives "2 分 5 秒", and 119.6 and 120 give "2 分".
         /// </summary>
-        private static string Spent(double sec) { if (sec < 60) return ((int)Math.Round(sec)).ToString() + " 秒"; var m = (int)(sec / 60); var s = (int)Math.Round(sec - m * 60); return s > 0 ? m.ToString() + " 分 " + s.ToString() + " 秒" : m.ToString() + " 分"; }
+        private static string Spent(double sec) { if (sec < 60) return ((int)Math.Round(sec)).ToString() + " 秒"; var t = (int)Math.Round(sec); var m = t / 60; var s = t % 60; return s > 0 ? m.ToString() + " 分 " + s.ToString() + " 秒" : m.ToString() + " 分"; }
 
         /// <summary>
         /// Holds one submit's request and response for logging. Error stays null only when both the

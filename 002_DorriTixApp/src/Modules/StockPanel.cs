@@ -554,8 +554,8 @@ namespace DorriTix.App.Modules
             // 已保存的分配优先；两边都空（首次使用）才按名称猜一次。
             var savedMain = ParseWarehouseList(cfg.ReconcileMainWarehouses);
             var savedStore = ParseWarehouseList(cfg.ReconcileStoreWarehouses);
-            // If either saved list has entries, the saved assignment is used for every warehouse;
-            // name guessing applies only when both are empty.
+            // If either saved list has entries, the saved assignment is used for every warehouse it
+            // names and names decide only new ones; name guessing covers all when both are empty.
             bool haveSaved = savedMain.Count + savedStore.Count > 0;
 
             foreach (var name in wh)
@@ -568,10 +568,9 @@ namespace DorriTix.App.Modules
                     // ParseWarehouseList.
                     toMain = savedMain.Any(x => string.Equals(x, name, StringComparison.Ordinal));
                     toStore = savedStore.Any(x => string.Equals(x, name, StringComparison.Ordinal));
-                    // A warehouse absent from both saved lists goes to B when its name does not
-                    // look like a main warehouse; one whose name does look like main is left
-                    // unchecked in both lists.
-                    if (!toMain && !toStore) toStore = !IsMainWarehouseName(name);   // 新增的仓库默认按名称来
+                    // A warehouse absent from both saved lists goes to A when its name looks like a
+                    // main warehouse, and to B otherwise.
+                    if (!toMain && !toStore) { toMain = IsMainWarehouseName(name); toStore = !toMain; }   // 新增的仓库默认按名称来
                 }
                 else
                 {
@@ -796,6 +795,7 @@ namespace DorriTix.App.Modules
                 Log("");
                 Log("==== 开始对账（A 区 " + mainSel.Count + " 仓 / B 区 " + storeSel.Count + " 仓）====");
 
+                _lastSnap = null; _btnPush.Enabled = false;   // 上一次的推送快照作废，本次算好再生成
                 var engine = new StockReconcileEngine();
                 // Runs synchronously on the UI thread with CancellationToken.None, so the run
                 // cannot be cancelled once started.
