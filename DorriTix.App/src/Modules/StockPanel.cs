@@ -696,7 +696,7 @@ namespace DorriTix.App.Modules
                 var pusher = new PortalPusher();
                 // Rows are boxed into an object list; the board key, version, generation time,
                 // operator and summary travel with them, and the batch size comes from config.
-                var result = await pusher.PushBoardAsync("reconcile", snap.Version, snap.GeneratedAt, snap.Operator ?? "",
+                var result = await pusher.PushBoardAsync(ReconcilePushStore.BoardKey, snap.Version, snap.GeneratedAt, snap.Operator ?? "",
                     snap.Summary, snap.Rows.Cast<object>().ToList(), "rows",
                     cfg.PortalUrl, cfg.PortalToken, cfg.PortalBatchSize,
                     onProgress: m => { SetStatus(m); Log(m); });

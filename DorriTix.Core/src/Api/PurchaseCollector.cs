@@ -11,6 +11,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using DorriTix.Core.Models;
+using DorriTix.Core.Push;
 using Newtonsoft.Json.Linq;
 
 namespace DorriTix.Core.Api;
@@ -244,7 +245,7 @@ public sealed class PurchaseCollector
 
         var snap = new PurchaseSnapshot
         {
-            Board = "purchase_order",
+            Board = PushStore.BoardKey,
             BoardName = "采购订单",
             GeneratedAt = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture),
             Operator = options.Operator ?? "",

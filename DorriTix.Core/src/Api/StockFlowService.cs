@@ -383,7 +383,7 @@ namespace DorriTix.Core.Api
                 var req = new QueryRequest { PageIndex = page, PageCount = size };
                 req.Fields(SearchFields);
                 req.FilterString = filterString;
-                var r = await _api.QueryAsync("ydj_purchaseorder", req, ct).ConfigureAwait(false);
+                var r = await _api.QueryAsync(PurchaseCollector.FormId, req, ct).ConfigureAwait(false);
                 if (r.Rows.Count == 0) break;
                 int added = 0;
                 foreach (var row in r.Rows)
@@ -494,7 +494,7 @@ namespace DorriTix.Core.Api
                     var req = new QueryRequest { PageIndex = page, PageCount = pageSize };
                     req.Fields("fsourcenumber", "fcancelstatus", "fbillhead_id");
                     req.FilterString = filter;
-                    var r = await _api.QueryAsync("ydj_purchaseorder", req, ct).ConfigureAwait(false);
+                    var r = await _api.QueryAsync(PurchaseCollector.FormId, req, ct).ConfigureAwait(false);
                     res.QueryCount++;
                     if (r.Rows.Count == 0) break;
                     foreach (var row in r.Rows)

@@ -157,7 +157,7 @@ namespace DorriTix.Core.Api
             // reach the caller. A cancellation is not caught.
             try
             {
-                await FetchPagedAsync("ydj_product", ProductFields, "", (page, total, note) =>
+                await FetchPagedAsync(StockFlowService.ProductForm, ProductFields, "", (page, total, note) =>
                 {
                     foreach (var row in page)
                     {

@@ -105,7 +105,7 @@ namespace DorriTix.Core.Push
             // Delegates with the board defaulting to purchase_order, the orders placed under an
             // "orders" property, and no extra envelope fields.
             return PushBoardAsync(
-                string.IsNullOrWhiteSpace(snap.Board) ? "purchase_order" : snap.Board,
+                string.IsNullOrWhiteSpace(snap.Board) ? PushStore.BoardKey : snap.Board,
                 snap.Version,
                 snap.GeneratedAt,
                 snap.Operator,
@@ -136,7 +136,7 @@ namespace DorriTix.Core.Push
             string prop = string.IsNullOrWhiteSpace(rowsProperty) ? "rows" : rowsProperty;
             // Only the unit word in the messages depends on the board: reconcile counts items, and
             // any other board counts bills.
-            string unit = board == "reconcile" ? "个商品" : "张单";
+            string unit = board == ReconcilePushStore.BoardKey ? "个商品" : "张单";
             // The checks run before Parts is set, so an early return leaves Parts at 0.
             if (rows == null || rows.Count == 0) { res.Message = "本地没有可推送的数据，请先采集"; return res; }
             if (string.IsNullOrWhiteSpace(portalUrl)) { res.Message = "未配置门户地址"; return res; }

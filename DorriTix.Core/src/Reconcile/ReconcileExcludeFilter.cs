@@ -29,7 +29,7 @@ public static class ReconcileExcludeFilter
     public const string RuleElectric = "电动床智能床";
 
     /// <summary>五条规则名，固定序 => 日志文案稳定。</summary>
-    public static readonly string[] RuleNames = { "排骨架", "RZ软装道具", "BC展示物料色卡", "配件补件小样灯饰", "电动床智能床" };
+    public static readonly string[] RuleNames = { RuleSlats, RuleRz, RuleBc, RuleParts, RuleElectric };
 
     private static readonly string[] PartKeywords = { "补件", "小样", "解剖", "灯带", "吊灯" };
     /// <summary>

@@ -6,6 +6,7 @@
  */
 using System.Globalization;
 using DorriTix.Core.Models;
+using DorriTix.Core.Push;
 
 namespace DorriTix.Core.Reconcile;
 
@@ -19,9 +20,6 @@ namespace DorriTix.Core.Reconcile;
 /// </summary>
 public static class ReconcileSnapshotBuilder
 {
-    // 品类固定序；不在表中的品类排在最后。
-    private static readonly string[] Cats = { "床架", "床垫", "床头柜", "沙发", "几类", "餐桌椅", "单椅", "其他" };
-
     public static ReconcileSnapshot Build(ReconcileAggregate agg, string operatorName)
     {
         // Only the aggregate itself is checked. Its null warehouse lists, category counts and a
@@ -29,11 +27,11 @@ public static class ReconcileSnapshotBuilder
         if (agg == null) throw new ArgumentNullException(nameof(agg));
         var snap = new ReconcileSnapshot
         {
-            Board = "reconcile",
-            BoardName = "库存数据",
+            Board = ReconcilePushStore.BoardKey,
+            BoardName = ReconcilePushStore.BoardName,
             GeneratedAt = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
             Operator = operatorName ?? "",
-            CategoryOrder = Cats.ToList(),
+            CategoryOrder = StockReconcileEngine.CategoryOrder.ToList(),
             MainWarehouses = agg.MainWarehouses ?? new List<string>(),
             StoreWarehouses = agg.StoreWarehouses ?? new List<string>(),
             MainDistinct = agg.MainDistinct,
@@ -150,10 +148,10 @@ public static class ReconcileSnapshotBuilder
 
     private static int CatIndex(string cat)
     {
-        var s = Array.IndexOf(Cats, cat ?? "");
+        var s = Array.IndexOf(StockReconcileEngine.CategoryOrder, cat ?? "");
         // Unknown or null categories get index 8, after 其他 at index 7, so they sort to the very
         // end.
-        return s >= 0 ? s : Cats.Length;
+        return s >= 0 ? s : StockReconcileEngine.CategoryOrder.Length;
     }
 
     /// <summary>某视图的行数：
