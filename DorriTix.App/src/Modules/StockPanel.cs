@@ -301,18 +301,18 @@ namespace DorriTix.App.Modules
 
             var hdrMain = new Label { Text = "A 区 · 主厂区仓", Dock = DockStyle.Top, Height = 22, Font = new Font("Microsoft YaHei UI", 8.5F, FontStyle.Bold), ForeColor = CAccent, TextAlign = ContentAlignment.MiddleLeft };
             _clbMain = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Microsoft YaHei UI", 8.5F), IntegralHeight = false };
-            var hA = new Panel { Dock = DockStyle.Left, Width = 216, BackColor = Color.White };
-            hA.Controls.Add(_clbMain);
-            hA.Controls.Add(hdrMain);
+            var areaAPanel = new Panel { Dock = DockStyle.Left, Width = 216, BackColor = Color.White };
+            areaAPanel.Controls.Add(_clbMain);
+            areaAPanel.Controls.Add(hdrMain);
             // An empty 30-pixel spacer; being added last, it docks first and takes the very top of
             // the left panel.
-            var hHdr = new Panel { Dock = DockStyle.Top, Height = 30 };
+            var topSpacer = new Panel { Dock = DockStyle.Top, Height = 30 };
 
             var hdrStore = new Label { Text = "B 区 · 店面仓", Dock = DockStyle.Top, Height = 22, Font = new Font("Microsoft YaHei UI", 8.5F, FontStyle.Bold), ForeColor = CAccent, TextAlign = ContentAlignment.MiddleLeft };
             _clbStore = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Microsoft YaHei UI", 8.5F), IntegralHeight = false };
-            var hB = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(8, 0, 0, 0) };
-            hB.Controls.Add(_clbStore);
-            hB.Controls.Add(hdrStore);
+            var areaBPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(8, 0, 0, 0) };
+            areaBPanel.Controls.Add(_clbStore);
+            areaBPanel.Controls.Add(hdrStore);
 
             var btnRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34, WrapContents = false };
             _btnAutoAssign = MakeButton("按名称自动分配", 122, false);
@@ -334,11 +334,11 @@ namespace DorriTix.App.Modules
             // Add order sets the docking: the B-area fill is added first, then the A-area column
             // docks left and the button row, hint and spacer take the bottom and top edges around
             // it.
-            left.Controls.Add(hB);
-            left.Controls.Add(hA);
+            left.Controls.Add(areaBPanel);
+            left.Controls.Add(areaAPanel);
             left.Controls.Add(btnRow);
             left.Controls.Add(hint);
-            left.Controls.Add(hHdr);
+            left.Controls.Add(topSpacer);
 
             // ---- right: summary cards + restock grid ----
             var right = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };

@@ -273,7 +273,7 @@ namespace DorriTix.Core.Api
 
             // ⑥ 组装候选：先把档案名贴到分组，再按「精确 > 前缀 > 包含」排序，
             //    同级按采购量降序，最后截断
-            var kwl2 = kw.ToLowerInvariant();
+            var kwLower = kw.ToLowerInvariant();
             var list = new List<EntryGroup>(groups.Values);
             // A code with no catalogue name gets "" rather than null.
             foreach (var g in list) g.Name = names.TryGetValue(g.Code, out var n) ? (n ?? "") : "";
@@ -282,7 +282,7 @@ namespace DorriTix.Core.Api
             // "abc" with quantity 100, because rank beats quantity.
             list.Sort((a, b) =>
             {
-                int ra = Rank(a, kwl2), rb = Rank(b, kwl2);
+                int ra = Rank(a, kwLower), rb = Rank(b, kwLower);
                 if (ra != rb) return ra.CompareTo(rb);
                 int q = b.Qty.CompareTo(a.Qty);
                 if (q != 0) return q;

@@ -76,33 +76,33 @@ public static class ReconcileSnapshotBuilder
         snap.Rows = rows;
 
         // ---------- 视图 ----------
-        var cols1 = new List<string> { "product", "model", "auxAttr", "rest", "price" };
-        var cols2 = new List<string> { "product", "model", "auxAttr", "rest" };
+        var colsWithPrice = new List<string> { "product", "model", "auxAttr", "rest", "price" };
+        var colsNoPrice = new List<string> { "product", "model", "auxAttr", "rest" };
         snap.Views = new List<ReconcilePushView>
         {
             new ReconcilePushView
             {
                 Key = "t1", Name = "主仓+店面仓", Short = "①",
                 Desc = "A 区主仓 + B 区店面仓合计；按 7 大品类分组，只列剩余量 > 0 的商品，含进价。",
-                Scope = "all", RestSign = "gt0", IncludeOther = false, Columns = cols1,
+                Scope = "all", RestSign = "gt0", IncludeOther = false, Columns = colsWithPrice,
             },
             new ReconcilePushView
             {
                 Key = "t2", Name = "主仓+店面仓（不含进价）", Short = "②",
                 Desc = "同表 ①，去掉进价列 —— 给不该看成本的岗位用。",
-                Scope = "all", RestSign = "gt0", IncludeOther = false, Columns = cols2,
+                Scope = "all", RestSign = "gt0", IncludeOther = false, Columns = colsNoPrice,
             },
             new ReconcilePushView
             {
                 Key = "t3", Name = "仅主仓", Short = "③",
                 Desc = "只算 A 区主厂区仓的库存（不含店面仓），剩余量 > 0，含进价。",
-                Scope = "main", RestSign = "gt0", IncludeOther = false, Columns = cols1,
+                Scope = "main", RestSign = "gt0", IncludeOther = false, Columns = colsWithPrice,
             },
             new ReconcilePushView
             {
                 Key = "t4", Name = "仅主仓（不含进价）", Short = "④",
                 Desc = "同表 ③，去掉进价列。",
-                Scope = "main", RestSign = "gt0", IncludeOther = false, Columns = cols2,
+                Scope = "main", RestSign = "gt0", IncludeOther = false, Columns = colsNoPrice,
             },
             new ReconcilePushView
             {

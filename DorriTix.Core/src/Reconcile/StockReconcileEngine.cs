@@ -493,8 +493,7 @@ public class StockReconcileEngine
         if (written == 0)
         {
             // Uses the 床架 widths with the attribute column kept.
-            var widths2 = allView ? TplWidthAllWithPrice[0] : TplWidthMainWithPrice[0];
-            BuildCategoryColumns(true, withPrice, widths2, out var cols, out var w, out var a);
+            BuildCategoryColumns(true, withPrice, widths[0], out var cols, out var w, out var a);
             xlsx.AddStyledSheet(title, cols, w, a);
         }
 

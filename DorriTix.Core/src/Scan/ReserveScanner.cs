@@ -341,7 +341,7 @@ public class ReserveScanner
                             var dir = RefName(d["fdirection_d"]);
                             var desc = RefName(d["fopdesc"]);
                             var note = Convert.ToString(d["freservenote"] ?? "") ?? "";
-                            var q = ToD(d["fqty_d"]);
+                            var q = ToDouble(d["fqty_d"]);
                             // Rows whose direction is 增 add their quantity and every other
                             // direction subtracts it, e.g. +5 then -5 nets to 0, meaning nothing
                             // is still held.
@@ -542,7 +542,7 @@ public class ReserveScanner
     /// Null, missing or unparsable values become 0, so a bad quantity silently counts as nothing in
     /// the net replay.
     /// </summary>
-    private static double ToD(JToken? t)
+    private static double ToDouble(JToken? t)
     {
         if (t == null || t.Type == JTokenType.Null) return 0;
         // Parsing uses the invariant culture with NumberStyles.Any, so a dot is always the decimal

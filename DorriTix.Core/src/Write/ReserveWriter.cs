@@ -37,7 +37,7 @@ namespace DorriTix.Core.Write
         // 预留明细行固定用这套可用库存状态。
         private const string StockStatusId = "311858936800219137";
         /// <summary>
-        /// The id, number and name go together as one reference object built by Ref2 for each
+        /// The id, number and name go together as one reference object built by RefWithColor for each
         /// appended fdetail row. They are never looked up from the server.
         /// </summary>
         private const string StockStatusNo = "KCZT_SYS_01";
@@ -252,7 +252,7 @@ namespace DorriTix.Core.Write
                     // Gap comes from the pre-run refresh. A stale or already filled line stops
                     // here without touching the server and counts as pre-skipped.
                     rec.Mode = "SKIP";
-                    rec.Note = "预筛：实时缺口 " + F(c.Entry.Gap) + " ≤ 0（清单已过期或已被补录）";
+                    rec.Note = "预筛：实时缺口 " + N(c.Entry.Gap) + " ≤ 0（清单已过期或已被补录）";
                     outcome.Mode = "SKIP"; outcome.NoRequest = true; outcome.Message = rec.Note;
                     return Finish(rec, outcome, sw);
                 }
@@ -294,7 +294,7 @@ namespace DorriTix.Core.Write
                 if (allocQty <= 1e-9)
                 {
                     rec.Mode = "SKIP";
-                    rec.Note = st.Gap <= 1e-9 ? "实时缺口 " + F(st.Gap) + "，已无需求（可能已被补录）" : "建议写入量 0，跳过";
+                    rec.Note = st.Gap <= 1e-9 ? "实时缺口 " + N(st.Gap) + "，已无需求（可能已被补录）" : "建议写入量 0，跳过";
                     outcome.Mode = "SKIP"; outcome.Message = rec.Note;
                     return Finish(rec, outcome, sw);
                 }
@@ -322,7 +322,7 @@ namespace DorriTix.Core.Write
                 if (planQty >= -1e-9 && (planQty <= 1e-9 || rec.TargetTotal > planQty + 1e-9))
                 {
                     rec.Mode = "SKIP";
-                    rec.Note = "服务端需求数量 " + F(planQty) + "（fplanqty），目标预留 " + F(rec.TargetTotal) + " 已超需求或需求为 0 —— 判定已了结/无需补录，不提交";
+                    rec.Note = "服务端需求数量 " + N(planQty) + "（fplanqty），目标预留 " + N(rec.TargetTotal) + " 已超需求或需求为 0 —— 判定已了结/无需补录，不提交";
                     outcome.Mode = "SKIP"; outcome.Message = rec.Note;
                     return Finish(rec, outcome, sw);
                 }
@@ -352,14 +352,14 @@ namespace DorriTix.Core.Write
                     // Adjust is overwritten with the amount actually trimmed, which can differ
                     // from delta when the rows run short.
                     rec.Adjust = -cut;   // 实际下调量
-                    rec.Note = "可用量不足以按需求量预留：把服务端预填的未落库增行下调 " + F(cut) + " 件（目标总量 " + F(rec.TargetTotal) + "）";
+                    rec.Note = "可用量不足以按需求量预留：把服务端预填的未落库增行下调 " + N(cut) + " 件（目标总量 " + N(rec.TargetTotal) + "）";
                     // When the trim falls short, the dialog total would stay above the target.
                     // Submitting then could over-reserve, so the line is skipped.
                     if (cut < need - 1e-9)
                     {
                         // 可下调的未落库量不足，无法精确收敛到目标 —— 不提交。
                         rec.Mode = "SKIP";
-                        rec.Note = "无法把预留量精确调整为 " + F(rec.TargetTotal) + "（可下调的未落库量不足，缺口 " + F(need) + " 件），为避免写多已跳过，请人工在网页端处理";
+                        rec.Note = "无法把预留量精确调整为 " + N(rec.TargetTotal) + "（可下调的未落库量不足，缺口 " + N(need) + " 件），为避免写多已跳过，请人工在网页端处理";
                         outcome.Mode = "SKIP"; outcome.Message = rec.Note;
                         return Finish(rec, outcome, sw);
                     }
@@ -374,13 +374,13 @@ namespace DorriTix.Core.Write
                         // The dialog already equals the stored reservation and the target, so
                         // nothing is left to submit.
                         rec.Mode = "SKIP";
-                        rec.Note = "已预留 " + F(st.ReserveQty) + " 已达目标 " + F(rec.TargetTotal) + "，无需提交";
+                        rec.Note = "已预留 " + N(st.ReserveQty) + " 已达目标 " + N(rec.TargetTotal) + "，无需提交";
                         outcome.Mode = "SKIP"; outcome.Message = rec.Note;
                         return Finish(rec, outcome, sw);
                     }
                     // Sums are equal to the target but larger than the stored amount. Submitting
                     // the dialog unchanged is what stores the pre-filled rows.
-                    rec.Note = "对话框含服务端预填行（求和 " + F(rec.DialogSumBefore) + " ＞ 已生效预留 " + F(st.ReserveQty) + "），原样提交使其落库";
+                    rec.Note = "对话框含服务端预填行（求和 " + N(rec.DialogSumBefore) + " ＞ 已生效预留 " + N(st.ReserveQty) + "），原样提交使其落库";
                 }
 
                 // —— 干跑：构造完整请求但不发送 ——
@@ -466,7 +466,7 @@ namespace DorriTix.Core.Write
                             {
                                 // Without warnings the mismatch is only noted, and the outcome
                                 // keeps Ok=true.
-                                rec.Note = "回查值 " + F(post.ReserveQty) + " 与目标 " + F(rec.TargetTotal) + " 不一致，请人工核对";
+                                rec.Note = "回查值 " + N(post.ReserveQty) + " 与目标 " + N(rec.TargetTotal) + " 不一致，请人工核对";
                             }
                         }
                     }
@@ -1151,7 +1151,7 @@ namespace DorriTix.Core.Write
                 ["id"] = "",
                 ["FSeq"] = 0,
                 ["fstorehouseid"] = Ref(_cfg.WarehouseId, _cfg.WarehouseNumber, _cfg.Warehouse),
-                ["fstockstatus"] = Ref2(StockStatusId, StockStatusNo, StockStatusName, ""),
+                ["fstockstatus"] = RefWithColor(StockStatusId, StockStatusNo, StockStatusName, ""),
                 ["fbizqty_d"] = qty,
                 ["fqty_d"] = qty,
                 ["freservedateto_d"] = PickReserveDate(fe),
@@ -1245,7 +1245,7 @@ namespace DorriTix.Core.Write
         }
 
         // 带颜色字段的引用构造
-        private static JObject Ref2(string id, string number, string name, string color)
+        private static JObject RefWithColor(string id, string number, string name, string color)
         {
             // Same shape as Ref, with an extra fcolor.
             return new JObject { ["id"] = id, ["fnumber"] = number, ["fname"] = name, ["fcolor"] = color };
@@ -1308,10 +1308,6 @@ namespace DorriTix.Core.Write
 
         /// <summary>展示值：整数不带小数，小数最多两位。</summary>
         private static string N(double v) => Math.Abs(v - Math.Round(v)) < 1e-9 ? ((long)Math.Round(v)).ToString(CultureInfo.InvariantCulture) : v.ToString("0.##", CultureInfo.InvariantCulture);
-        /// <summary>
-        /// Alias of N. Examples: 3.0 prints "3", 2.456 prints "2.46" and 2.5 prints "2.5".
-        /// </summary>
-        private static string F(double v) => N(v);
 
         // ---- 输出 ----
         private void Raise(string msg) { _log.Info(msg, forceFlush: true); Progress?.Invoke(msg); }
