@@ -304,13 +304,13 @@ namespace DorriTix.App.Modules
                 }
                 // A missing lastRunAt becomes "". Text that parses as a date is reformatted;
                 // anything else is shown as-is.
-                var last = Convert.ToString(idx["lastRunAt"] ?? (JToken)"");
+                var last = Convert.ToString(idx["lastRunAt"] ?? "");
                 DateTime dt;
                 if (DateTime.TryParse(last, out dt)) last = dt.ToString("yyyy-MM-dd HH:mm:ss");
                 var bills = Num(idx["billCount"]);
                 var entries = Num(idx["entryCount"]);
                 // A missing version shows as "v?".
-                var ver = Convert.ToString(idx["version"] ?? (JToken)"?");
+                var ver = Convert.ToString(idx["version"] ?? "?");
                 var qty = Num(idx["totalQty"]);
                 var ins = Num(idx["totalInstockQty"]);
                 // Invariant culture keeps the layout fixed; the numbers are already formatted by

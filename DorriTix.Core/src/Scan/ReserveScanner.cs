@@ -427,7 +427,7 @@ public class ReserveScanner
         // Lines with stock sort first, then by the Tier enum's numeric value, then by approval
         // date as text with blanks sent last by a high placeholder, and then by bill number;
         // NotSpotPur is picked only when ExecuteTier4 is on.
-        var pick = res.Executables.Where(c => _cfg.ExecuteTier4 || c.Tier != Tier.NotSpotPur).OrderByDescending(c => c.Usable > 0).ThenBy(c => (int)c.Tier).ThenBy(c => string.IsNullOrEmpty(c.ApproveDate) ? "9999-99-99" : c.ApproveDate, StringComparer.Ordinal).ThenBy(c => c.BillNo, StringComparer.Ordinal).ToList();
+        var pick = res.Executables.Where(c => _cfg.ExecuteTier4 || c.Tier != Tier.NotSpotPur).OrderByDescending(c => c.Usable > 0).ThenBy(c => c.Tier).ThenBy(c => string.IsNullOrEmpty(c.ApproveDate) ? "9999-99-99" : c.ApproveDate, StringComparer.Ordinal).ThenBy(c => c.BillNo, StringComparer.Ordinal).ToList();
 
         double total = 0;
         int truncated = 0;

@@ -1158,7 +1158,7 @@ namespace DorriTix.Core.Write
                 ["freservedateto_old"] = "",
                 ["fdirection_d"] = inc ? Ref("0", "增", "增") : Ref("1", "减", "减"),
                 ["fopdesc"] = inc ? Ref("0", "增加预留", "增加预留") : Ref("1", "减少预留", "减少预留"),
-                ["freservenote"] = inc ? (JToken)"新增预留" : "调整预留量",
+                ["freservenote"] = inc ? "新增预留" : "调整预留量",
                 ["foptime"] = "",
                 ["fopuserid"] = new JObject { ["id"] = _api.Uid ?? "", ["fnumber"] = _cfg.UserName ?? "", ["fname"] = "", ["FName"] = "" },
                 ["fmaterialid_d"] = Clone(fe["fmaterialid"]),
