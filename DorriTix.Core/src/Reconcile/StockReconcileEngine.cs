@@ -540,12 +540,12 @@ public class StockReconcileEngine
     /// </summary>
     private static readonly string[] RestockCols =
     { "品类", "商品编码", "商品", "规格型号", "辅助属性", "库存量", "销量", "剩余量", "建议补货量" };
-    private static readonly double[] WRestock = { 9, 15, 38, 22, 24, 10, 10, 11, 12 };
+    private static readonly double[] RestockWidths = { 9, 15, 38, 22, 24, 10, 10, 11, 12 };
 
     private static string WriteRestock(string path, List<ReconcileItem> restock)
     {
         using var xlsx = new SimpleXlsxWriter();
-        xlsx.AddSheet("补货说明", RestockCols, WRestock);
+        xlsx.AddSheet("补货说明", RestockCols, RestockWidths);
         // 其他 sorts last, the others follow CategoryOrder, and within a category the most negative
         // Rest comes first.
         foreach (var r in restock.OrderBy(x => x.Category == "其他" ? 1 : 0)
@@ -563,12 +563,12 @@ public class StockReconcileEngine
 
     private static readonly string[] FullCols =
     { "品类", "商品编码", "商品", "规格型号", "辅助属性", "库存量", "销量", "剩余量", "进价", "采购在途", "预计剩余" };
-    private static readonly double[] WFull = { 9, 15, 38, 22, 24, 10, 10, 10, 12, 11, 11 };
+    private static readonly double[] FullWidths = { 9, 15, 38, 22, 24, 10, 10, 10, 12, 11, 11 };
 
     private static string WriteFullDetail(string path, List<ReconcileItem> rows)
     {
         using var xlsx = new SimpleXlsxWriter();
-        xlsx.AddSheet("全部产品对比明细", FullCols, WFull);
+        xlsx.AddSheet("全部产品对比明细", FullCols, FullWidths);
         // Lists every line, including zero and negative Rest, grouped in category order with the
         // largest Rest first.
         foreach (var r in rows.OrderBy(x => Array.IndexOf(CategoryOrder, x.Category))
