@@ -364,7 +364,7 @@ namespace DorriTix.Core.Push
             catch { }
         }
 
-        private static void WriteAtomic(string path, string content)
+        internal static void WriteAtomic(string path, string content)
         {
             // The content is written to a .tmp sibling first and then replaces the target in one
             // step, so a failed write leaves the existing target untouched and the target is never

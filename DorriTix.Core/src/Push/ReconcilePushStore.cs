@@ -3,14 +3,13 @@
  * in the _index.json it shares with other boards. Save reads the previous entry to number the new
  * version, writes the snapshot, and then rebuilds the index entry, carrying over the portal block.
  * SavePortalState writes only that portal block into the same entry. LoadState and LoadLatest read
- * the two files back, and both writers go through WriteAtomic, which writes a temporary file
- * before moving it into place.
+ * the two files back, and both writers go through PushStore.WriteAtomic, which writes a
+ * temporary file before moving it into place.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DorriTix.Core.Models;
@@ -92,7 +91,7 @@ namespace DorriTix.Core.Push
             var latestPath = LatestPath(appDir);
             // The snapshot is written before the index, so a failure here throws out of Save while
             // the index still describes the previous version.
-            WriteAtomic(latestPath, JsonConvert.SerializeObject(snap, Formatting.None));
+            PushStore.WriteAtomic(latestPath, JsonConvert.SerializeObject(snap, Formatting.None));
 
             // 发布历史看 _index.json 的 lastRunAt / version。
 
@@ -129,7 +128,7 @@ namespace DorriTix.Core.Push
 
             boards[BoardKey] = entry;
             idx["updatedAt"] = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
-            WriteAtomic(Path.Combine(root, "_index.json"), idx.ToString(Formatting.Indented));
+            PushStore.WriteAtomic(Path.Combine(root, "_index.json"), idx.ToString(Formatting.Indented));
 
             return latestPath;
         }
@@ -161,19 +160,9 @@ namespace DorriTix.Core.Push
                     ["version"] = version,
                     ["message"] = message ?? ""
                 };
-                WriteAtomic(Path.Combine(root, "_index.json"), idx.ToString(Formatting.Indented));
+                PushStore.WriteAtomic(Path.Combine(root, "_index.json"), idx.ToString(Formatting.Indented));
             }
             catch (Exception) { /* 中转状态落盘失败不影响主流程 */ }
-        }
-
-        private static void WriteAtomic(string path, string content)
-        {
-            // Writes the content to a sibling .tmp file as UTF-8 without a byte-order mark, then
-            // replaces the old file with it in one step, so the file is never absent.
-            var tmp = path + ".tmp";
-            File.WriteAllText(tmp, content, new UTF8Encoding(false));
-            if (File.Exists(path)) File.Replace(tmp, path, null);
-            else File.Move(tmp, path);
         }
     }
 }
